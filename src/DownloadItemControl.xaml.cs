@@ -594,7 +594,7 @@ namespace MeltaVex
         #endregion
 
         #region Download
-        public void Download(bool shouldReport, int downloadCount)
+        public void Download(bool shouldReport, int downloadCount = 0)
         {
             Task.Factory.StartNew(() =>
             {
@@ -779,15 +779,12 @@ namespace MeltaVex
 
             using (RegistryKey k = Registry.LocalMachine.OpenSubKey(subkey))
             {
-                using (RegistryKey r = k.OpenSubKey("PendingFileRenameOperations"))
+                if (k.GetValue("PendingFileRenameOperations") != null)
                 {
-                    if (r != null)
+                    var result = Main.ShowMessage(Properties.Resources.RestartMessage, "Restart Detected", "Reboot Now", Properties.Resources.ContinueButton);
+                    if (result == true)
                     {
-                        var result = Main.ShowMessage(Properties.Resources.RestartMessage, "Restart Detected", "Reboot Now", Properties.Resources.ContinueButton);
-                        if (result == true)
-                        {
-                            Process.Start("shutdown.exe", "-r -t 0");
-                        }
+                        Process.Start("shutdown.exe", "-r -t 0");
                     }
                 }
             }

@@ -458,8 +458,8 @@ namespace MeltaVex
                     });
 
                     // The Downloaded tab is selected first, so a collapsed tab is never left
-                    // selected. Nothing here makes the Available tab visible again once it has
-                    // emptied.
+                    // selected. The Available tab is shown again once any section has items,
+                    // for example after an uninstall.
                     if (AvailableItemContainers.All(i => i.CollectionView.Count == 0))
                     {
                         if (availableTab.IsSelected)
@@ -467,6 +467,10 @@ namespace MeltaVex
                             downloadTab.IsSelected = true;
                         }
                         availableTab.Visibility = Visibility.Collapsed;
+                    }
+                    else
+                    {
+                        availableTab.Visibility = Visibility.Visible;
                     }
 
                     DownloadedItemContainers.ForEach(i =>
@@ -482,7 +486,7 @@ namespace MeltaVex
                         }
                     });
 
-                    // Unlike the Available tab, this one is shown again whenever any section has
+                    // Like the Available tab, this one is shown again whenever any section has
                     // items.
                     if (DownloadedItemContainers.All(i => i.CollectionView.Count == 0))
                     {
