@@ -44,18 +44,6 @@ namespace MeltaVex.Windows
             }
             catch (Exception ex)
             {
-                // When the running installer was already renamed, it is put back so the next
-                // start still finds it.
-                try
-                {
-                    if (!File.Exists(exe) && File.Exists(bakExe))
-                    {
-                        File.Move(bakExe, exe);
-                    }
-                }
-                catch
-                {
-                }
                 LogHelper.LogError(ex, Main);
                 Main.ErrorWindow.ShowError(ex.Message);
                 Close();
