@@ -16,15 +16,14 @@ namespace MeltaVex.Helpers
     /// </summary>
     public static class OfflineHelper
     {
-        static List<DownloadModel> Catalogue
+        static readonly List<DownloadModel> Catalogue = ReadCatalogue();
+
+        static List<DownloadModel> ReadCatalogue()
         {
-            get
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MeltaVex.Packages.json"))
+            using (StreamReader reader = new StreamReader(stream))
             {
-                using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("MeltaVex.Packages.json"))
-                using (StreamReader reader = new StreamReader(stream))
-                {
-                    return JsonConvert.DeserializeObject<List<DownloadModel>>(reader.ReadToEnd());
-                }
+                return JsonConvert.DeserializeObject<List<DownloadModel>>(reader.ReadToEnd());
             }
         }
 
