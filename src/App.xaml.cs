@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using MeltaVex.Helpers;
 
@@ -9,14 +10,15 @@ namespace MeltaVex
     public partial class App : Application
     {
         /// <summary>
-        /// When another instance already runs, it is asked to show its window and this one ends.
+        /// When another instance already runs, it is asked to show its window and this one ends
+        /// at once: Shutdown() would still let WPF load StartupUri after OnStartup returns.
         /// </summary>
         protected override void OnStartup(StartupEventArgs e)
         {
             if (!SingleInstance.Start())
             {
                 SingleInstance.ShowFirstInstance();
-                Shutdown();
+                Environment.Exit(0);
                 return;
             }
             base.OnStartup(e);
