@@ -262,6 +262,19 @@ namespace MeltaVex.Helpers
 
         #region Licences and registry
         /// <summary>
+        /// Reads the licence and key that StoreToRegistry saved under the installer key; null when
+        /// none is stored.
+        /// </summary>
+        public static void ReadStoredLicense(out string license, out string developerKey)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey))
+            {
+                license = key?.GetValue("LicenseFileContents") as string;
+                developerKey = key?.GetValue("DeveloperKey") as string;
+            }
+        }
+
+        /// <summary>
         /// Writes the stored licence and key as Support\Common\License\MeltaVex.lic and
         /// MeltaVex.lic.key under dir; does nothing when none is stored.
         /// </summary>
@@ -270,16 +283,7 @@ namespace MeltaVex.Helpers
         {
             string license;
             string developerKey;
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey))
-            {
-                if (key == null)
-                {
-                    return;
-                }
-                license = key.GetValue("LicenseFileContents") as string;
-                developerKey = key.GetValue("DeveloperKey") as string;
-            }
-
+            ReadStoredLicense(out license, out developerKey);
             if (string.IsNullOrEmpty(license) || string.IsNullOrEmpty(developerKey))
             {
                 return;

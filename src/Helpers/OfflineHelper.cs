@@ -84,11 +84,7 @@ namespace MeltaVex.Helpers
             {
                 string storedLicense;
                 string storedKey;
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey))
-                {
-                    storedLicense = key?.GetValue("LicenseFileContents") as string;
-                    storedKey = key?.GetValue("DeveloperKey") as string;
-                }
+                MainInstallHelper.ReadStoredLicense(out storedLicense, out storedKey);
 
                 string licenseText = "";
                 string keyText = "";

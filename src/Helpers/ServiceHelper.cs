@@ -1,5 +1,4 @@
 using MeltaVex.Models;
-using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -30,10 +29,7 @@ namespace MeltaVex.Helpers
         /// </summary>
         public string GetVersion()
         {
-            using (var client = new WebClient { Encoding = Encoding.UTF8 })
-            {
-                return client.DownloadString(new Uri(baseUri, "version")).Trim();
-            }
+            return Get("version").Trim();
         }
 
         /// <summary>
@@ -41,10 +37,7 @@ namespace MeltaVex.Helpers
         /// </summary>
         public string GetDownloaderItemRequests()
         {
-            using (var client = new WebClient { Encoding = Encoding.UTF8 })
-            {
-                return client.DownloadString(new Uri(baseUri, "items?version=" + StringHelper.CurrentVersion));
-            }
+            return Get("items?version=" + StringHelper.CurrentVersion);
         }
 
         /// <summary>
@@ -52,10 +45,7 @@ namespace MeltaVex.Helpers
         /// </summary>
         public List<NewsItem> GetNewsItems()
         {
-            using (var client = new WebClient { Encoding = Encoding.UTF8 })
-            {
-                return JsonConvert.DeserializeObject<List<NewsItem>>(client.DownloadString(new Uri(baseUri, "news")));
-            }
+            return JsonConvert.DeserializeObject<List<NewsItem>>(Get("news"));
         }
 
         /// <summary>
@@ -74,12 +64,10 @@ namespace MeltaVex.Helpers
         /// <param name="forceUpdate">Adds force=true to the request</param>
         public LicenseResponse VerifyLicense(bool forceUpdate)
         {
-            var request = new LicenseRequest();
-            using (var key = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey, false))
-            {
-                request.LicContents = key?.GetValue("LicenseFileContents") as string;
-                request.DevKey = key?.GetValue("DeveloperKey") as string;
-            }
+            string license;
+            string developerKey;
+            MainInstallHelper.ReadStoredLicense(out license, out developerKey);
+            var request = new LicenseRequest { LicContents = license, DevKey = developerKey };
 
             if (string.IsNullOrEmpty(request.LicContents) || string.IsNullOrEmpty(request.DevKey))
             {
@@ -142,6 +130,17 @@ namespace MeltaVex.Helpers
             using (var client = new WebClient { Encoding = Encoding.UTF8 })
             {
                 client.DownloadFile(new Uri(baseUri, "installer"), path);
+            }
+        }
+
+        /// <summary>
+        /// GET a path below the base address and return the answer's text.
+        /// </summary>
+        private string Get(string relativeUri)
+        {
+            using (var client = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                return client.DownloadString(new Uri(baseUri, relativeUri));
             }
         }
 
