@@ -510,13 +510,13 @@ namespace MeltaVex
 
             if (otherKey == null)
             {
-                Registry.LocalMachine.CreateSubKey(StringHelper.LEADTOOLSOtherRegistryKeyCurrentVersion);
+                otherKey = Registry.LocalMachine.CreateSubKey(StringHelper.LEADTOOLSOtherRegistryKeyCurrentVersion);
             }
             if (commonKey == null)
             {
                 commonKey = Registry.LocalMachine.CreateSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion);
             }
-            commonKey.CreateSubKey(RegistryDisplayName);
+            commonKey.CreateSubKey(RegistryDisplayName).Close();
 
             RegistryKey mainRegistryKey = Registry.LocalMachine.OpenSubKey(
                 StringHelper.LEADTOOLSRegistryKeyCurrentVersion + @"\" +
@@ -524,7 +524,7 @@ namespace MeltaVex
 
             mainRegistryKey.SetValue("ProductName", RegistryDisplayName);
             mainRegistryKey.SetValue("RootDir", rootDir);
-            mainRegistryKey.CreateSubKey("Build Info");
+            mainRegistryKey.CreateSubKey("Build Info").Close();
 
             RegistryKey buildInfoKey = mainRegistryKey.OpenSubKey("Build Info", true);
 
@@ -534,6 +534,8 @@ namespace MeltaVex
             //Close all the registry keys
             mainRegistryKey.Close();
             buildInfoKey.Close();
+            commonKey.Close();
+            otherKey.Close();
         }
 
         #endregion
@@ -682,10 +684,14 @@ namespace MeltaVex
                         if (downloadCount > 20)
                         {
                             Application.Current.Dispatcher.Invoke(new Action(() => { Main.ErrorWindow.ShowError(Properties.Resources.NetworkConnectionError); }));
+                            DownloadItemState = DownloadItemState.Available;
                         }
-                        downloadCount += 1;
+                        else
+                        {
+                            downloadCount += 1;
 
-                        this.Download(false, downloadCount);
+                            this.Download(false, downloadCount);
+                        }
                     }
                 }
                 else if (ex is OperationCanceledException)
@@ -749,7 +755,7 @@ namespace MeltaVex
                     {
                         Main.WriteConsole($"Not enough space available to install");
                     }
-                    return;
+                    throw new IOException(Properties.Resources.NotEnoughSpaceMessage);
                 }
 
                 InstallTask();
@@ -766,6 +772,7 @@ namespace MeltaVex
             if (testDriveInfo.AvailableFreeSpace < this.TotalSize)
             {
                 Main.ShowMessage(Properties.Resources.NotEnoughSpaceMessage, Properties.Resources.InstallationErrorText, "OK", "Cancel");
+                return;
             }
 
             Task.Factory.StartNew(() =>
@@ -924,6 +931,8 @@ namespace MeltaVex
                     }
                     catch (Exception)
                     {
+                        // The silent run reports the error and does not count as done.
+                        throw;
                     }
                     return;
                 }
@@ -1276,9 +1285,14 @@ namespace MeltaVex
                         DownloadItemState = DownloadItemState.Downloaded;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
                     DownloadItemState = DownloadItemState.Downloaded;
+                    Application.Current.Dispatcher.Invoke(new Action(() =>
+                    {
+                        LogHelper.LogError(ex, Main);
+                        Main.ErrorWindow.ShowError(ex.Message);
+                    }));
                 }
                 finally
                 {
@@ -1321,10 +1335,16 @@ namespace MeltaVex
 
         public void InstallUpdate()
         {
-            CheckInstallStatus();
+            // A cancelled or failed download, or a cancel in a prerequisite prompt, keeps the
+            // installed version.
+            if (!CheckIfDownloaded() || !CheckInstallStatus())
+            {
+                SetInitialState();
+                return;
+            }
             DownloadItemState = IsZip ? DownloadItemState.UpdateInstalling : DownloadItemState.UpdateInstallingExe;
             InstallTask();
-            DownloadItemState = DownloadItemState.Installed;
+            SetInitialState();
         }
 
         #endregion Update
@@ -1347,11 +1367,11 @@ namespace MeltaVex
 
         public void InstallRepair()
         {
-            CheckInstallStatus();
+            if (!CheckInstallStatus()) return;
             DownloadItemState = DownloadItemState.RepairInstalling;
             InstallTask();
             CheckForUpdate();
-            DownloadItemState = DownloadItemState.Installed;
+            SetInitialState();
         }
 
 
@@ -1443,7 +1463,9 @@ namespace MeltaVex
                         {
                             uninstallString = subKey.GetValue("UninstallString") as string;
                         }
+                        subKey.Close();
                     }
+                    uninstallKey.Close();
                 }
 
                 if (uninstallString != null && uninstallString.Length >= 37)
@@ -1457,10 +1479,12 @@ namespace MeltaVex
                 }
                 else
                 {
-                    RegistryKey uninstallKey2 = Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true);
-                    if (uninstallKey2 != null)
+                    using (RegistryKey uninstallKey2 = Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true))
                     {
-                        uninstallKey2.DeleteSubKeyTree(RegistryDisplayName);
+                        if (uninstallKey2 != null)
+                        {
+                            uninstallKey2.DeleteSubKeyTree(RegistryDisplayName);
+                        }
                     }
                 }
 
@@ -1663,10 +1687,12 @@ namespace MeltaVex
             // Cleanup registry no matter what
             try
             {
-                RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true);
-                if (commonKey != null)
+                using (RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true))
                 {
-                    commonKey.DeleteSubKeyTree(RegistryDisplayName);
+                    if (commonKey != null)
+                    {
+                        commonKey.DeleteSubKeyTree(RegistryDisplayName);
+                    }
                 }
             }
             catch

@@ -37,7 +37,7 @@ namespace MeltaVex
     public partial class MainWindow : Window
     {
         public string Items { get; set; }
-        public List<NewsItem> News { get; set; }
+        public List<NewsItem> News { get; set; } = new List<NewsItem>();
         public NotifyIcon TrayIcon { get; set; }
         public CloseWarning Warning { get; set; }
         public EvalForm Eval { get; set; }
@@ -123,7 +123,7 @@ namespace MeltaVex
             {
                 MessageBox.Show("You need to update Windows to use the LEADTOOLS Installer.");
                 Process.Start("https://support.example/forum/posts/t14939-");
-                this.Close();
+                Environment.Exit(1);
             }
 
             InitializeComponent();
@@ -168,8 +168,8 @@ namespace MeltaVex
 
         /// <summary>
         /// Returns true only when an install or uninstall mode ran without throwing. Every
-        /// exception is swallowed and reported as false, so the caller then continues into the
-        /// windowed start.
+        /// exception is written to the console and reported as false, so the caller then
+        /// continues into the windowed start.
         /// </summary>
         bool RunSilent()
         {
@@ -191,8 +191,9 @@ namespace MeltaVex
 
                 return true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Console.WriteLine(ex.Message);
                 return false;
             }
         }
@@ -296,9 +297,11 @@ namespace MeltaVex
             {
                 // The registry entry is removed only after the files, and only when one was found
                 // at the start.
-                RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true);
-                if (registryKey != null)
-                    registryKey.DeleteSubKeyTree(installationName);
+                using (RegistryKey registryKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true))
+                {
+                    if (registryKey != null)
+                        registryKey.DeleteSubKeyTree(installationName);
+                }
             }
         }
 
@@ -351,6 +354,10 @@ namespace MeltaVex
                     Console.WriteLine("Installing " + dm.RegistryDisplayName + "...");
 
                 dm.Install();
+            }
+            else
+            {
+                throw new InvalidDataException(CommandLineArgs.InstallZip + " is not a package archive that this installer knows.");
             }
         }
 
@@ -817,13 +824,18 @@ namespace MeltaVex
                         LoadingGrid.Visibility = Visibility.Hidden;
                         LowerGrid.Visibility = Visibility.Visible;
                         // A successful offline load stops here and skips the version check,
-                        // licence check and server fetch. A failure or an invalid licence falls
-                        // through to the online path.
+                        // licence check and server fetch. An invalid licence falls through to the
+                        // online path.
                         return;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    // An unreadable or missing package folder is reported here, since offline
+                    // mode has no service to fall back on.
+                    LogHelper.LogError(ex, this);
+                    ErrorWindow.ShowError(ex.Message);
+                    return;
                 }
             }
 
