@@ -1370,7 +1370,6 @@ namespace MeltaVex
             if (!CheckInstallStatus()) return;
             DownloadItemState = DownloadItemState.RepairInstalling;
             InstallTask();
-            CheckForUpdate();
             SetInitialState();
         }
 
