@@ -144,8 +144,7 @@ namespace MeltaVex
             {
                 if(Items != null && totalSelected > 0)
                 {
-                    var total = Items.Where(i => i.IsChecked).Sum(i => i.TotalSize);
-                    return total;
+                    return Items.Where(i => i.IsChecked).Sum(i => i.TotalSize);
                 }
                 return 0;
             }
@@ -190,7 +189,7 @@ namespace MeltaVex
         /// main item while it is still Available. Unchecking an add-on never unchecks the main
         /// item.
         /// </summary>
-        void I_StateChanged(object sender, EventArgs e)
+        void Item_StateChanged(object sender, EventArgs e)
         {
             try
             {
@@ -210,29 +209,27 @@ namespace MeltaVex
                     }
                 }
 
-                DownloadItemControl mainItem = sender as DownloadItemControl;
                 // Unchecking the main item clears every add-on that is still Available. Add-ons in
                 // other states keep their selection.
-                if (mainItem != null && mainItem.IsMain)
+                if (item != null && item.IsMain)
                 {
-                    if (!mainItem.IsChecked)
+                    if (!item.IsChecked)
                     {
                         var itemsRequireMain = Items.Where(i => i.RequiresMain && i.DownloadItemState == DownloadItemState.Available).ToList();
                         itemsRequireMain.ForEach(i =>
                         {
-                            i.IsChecked = mainItem.IsChecked;
+                            i.IsChecked = item.IsChecked;
                         });
                     }
                 }
 
-                DownloadItemControl mainControl = sender as DownloadItemControl;
                 // Every item, including the main one, records whether the main item is currently
                 // Installed.
-                if (mainControl != null && mainControl.IsMain)
+                if (item != null && item.IsMain)
                 {
                     Items.ForEach(i =>
                     {
-                        i.IsMainInstalled = (mainControl.DownloadItemState == DownloadItemState.Installed ? true : false);
+                        i.IsMainInstalled = item.DownloadItemState == DownloadItemState.Installed;
                     });
                 }
 
@@ -275,12 +272,12 @@ namespace MeltaVex
                 Items.ForEach(i =>
                 {
                     // Main items are pre-checked before the handler is attached, so this initial
-                    // check does not run the add-on linking in I_StateChanged.
+                    // check does not run the add-on linking in Item_StateChanged.
                     if (i.IsMain)
                     {
                         i.IsChecked = true;
                     }
-                    i.StateChanged += I_StateChanged;
+                    i.StateChanged += Item_StateChanged;
                     i.Main = main;
                 });
 
@@ -548,7 +545,7 @@ namespace MeltaVex
         {
             FieldInfo fi = value.GetType().GetField(value.ToString());
 
-            var attributes = fi.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false) as DescriptionAttribute[];
+            var attributes = fi.GetCustomAttributes(typeof(DescriptionAttribute), false) as DescriptionAttribute[];
 
             if (attributes != null && attributes.Any())
             {
