@@ -445,8 +445,7 @@ namespace MeltaVex
                 {
                     try
                     {
-                        var m_dBinary = (long)buildInfoKey.GetValue(dateModifiedRegistryKey);
-                        DateTime installModifiedDate = DateTime.FromBinary(m_dBinary);
+                        DateTime installModifiedDate = DateTime.FromBinary((long)buildInfoKey.GetValue(dateModifiedRegistryKey));
                         this.UpdateAvailable = installModifiedDate != this.DateModified;
                         if (!this.UpdateAvailable)
                         {
@@ -801,8 +800,8 @@ namespace MeltaVex
             {
                 if (IsMain && MainInstallHelper.IsServerMissingWMV())
                 {
-                    var result2 = Main.ShowMessage(Properties.Resources.MissingMMMessage, Properties.Resources.WarningText, Properties.Resources.ContinueButton, Properties.Resources.CancelInstallText);
-                    if (result2 == false)
+                    var result = Main.ShowMessage(Properties.Resources.MissingMMMessage, Properties.Resources.WarningText, Properties.Resources.ContinueButton, Properties.Resources.CancelInstallText);
+                    if (result == false)
                     {
                         return false;
                     }
@@ -819,8 +818,8 @@ namespace MeltaVex
                 {
                     if (!MainInstallHelper.IsDotnet4Installed())
                     {
-                        var result3 = Main.ShowMessage(Properties.Resources.MissingNETMessage, Properties.Resources.WarningText, Properties.Resources.IgnoreWarningText, Properties.Resources.CancelInstallText);
-                        if (result3 == false)
+                        var result = Main.ShowMessage(Properties.Resources.MissingNETMessage, Properties.Resources.WarningText, Properties.Resources.IgnoreWarningText, Properties.Resources.CancelInstallText);
+                        if (result == false)
                         {
                             Process.Start("https://dotnet.microsoft.com/download/dotnet-framework");
                             return false;
@@ -844,95 +843,87 @@ namespace MeltaVex
             {
                 if (Main.CommandLineArgs.Mode == Mode.Install)
                 {
-                    try
+                    using (MeltaVex.Helpers.ProgressBar progress = new MeltaVex.Helpers.ProgressBar(Main))
                     {
-                        using (MeltaVex.Helpers.ProgressBar progress = new MeltaVex.Helpers.ProgressBar(Main))
+                        InstallSize = (int)new FileInfo(Main.CommandLineArgs.InstallZip).Length;
+                        Version = GetVersionFromDate();
+
+                        string rootDir = Path.Combine(StringHelper.InstallLocation, RegistryDisplayName);
+                        if (IsMain)
                         {
-                            InstallSize = (int)new System.IO.FileInfo(Main.CommandLineArgs.InstallZip).Length;
-                            Version = GetVersionFromDate();
+                            rootDir = StringHelper.InstallLocation;
+                        }
 
-                            string rootDir = System.IO.Path.Combine(StringHelper.InstallLocation, RegistryDisplayName);
-                            if (IsMain)
-                            {
-                                rootDir = StringHelper.InstallLocation;
-                            }
+                        if (Main.CommandLineArgs.Verbose)
+                        {
+                            Console.WriteLine($"Extracting components");
+                        }
+                        InstallHelper.ExtractObject(this, Main.CommandLineArgs.InstallZip, rootDir, (value, max) => {
+                            int total = max ?? InstallSize;
+                            progress.Report(((double)value)/ total);
+                        });
 
+                        CreateRegistryKey(rootDir);
+                        MainInstallHelper.MoveLicenses(rootDir);
+
+                        if (IsMain)
+                        {
+                            MainInstallHelper.AddRegistryOtherKeys(rootDir);
+                            // windows shortcuts creation can be done in paralel
+                            Task shortcutTask = ShortcutsHelper.CreateShortcuts(rootDir);
                             if (Main.CommandLineArgs.Verbose)
                             {
-                                Console.WriteLine($"Extracting components");
+                                Console.WriteLine("Registering TWAIN...");
                             }
-                            InstallHelper.ExtractObject(this, Main.CommandLineArgs.InstallZip, rootDir, (value, max) => {
-                                int total = max ?? InstallSize;
-                                progress.Report(((double)value)/ total);
-                            });
+                            MainInstallHelper.RegisterThunk(rootDir);
+                            MainInstallHelper.Register3D(rootDir);
+                            MainInstallHelper.RegisterCannon(rootDir);
 
-                            CreateRegistryKey(rootDir);
-                            MainInstallHelper.MoveLicenses(rootDir);
-
-                            if (IsMain)
+                            // install pinter
+                            if ((MainInstallHelper.IsDotnet4Installed())
+                                && (Main.CommandLineArgs.InstallFlags & InstallFlags.InstallVP) != 0)
                             {
-                                MainInstallHelper.AddRegistryOtherKeys(rootDir);
-                                // windows shortcuts creation can be done in paralel
-                                Task shortcutTask = ShortcutsHelper.CreateShortcuts(rootDir);
                                 if (Main.CommandLineArgs.Verbose)
                                 {
-                                    Console.WriteLine("Registering TWAIN...");
+                                    Console.WriteLine("Installing Virtual Printer Driver...");
                                 }
-                                MainInstallHelper.RegisterThunk(rootDir);
-                                MainInstallHelper.Register3D(rootDir);
-                                MainInstallHelper.RegisterCannon(rootDir);
-
-                                // install pinter
-                                if ((MainInstallHelper.IsDotnet4Installed())
-                                    && (Main.CommandLineArgs.InstallFlags & InstallFlags.InstallVP) != 0)
+                                using (RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey, true))
                                 {
-                                    if (Main.CommandLineArgs.Verbose)
-                                    {
-                                        Console.WriteLine("Installing Virtual Printer Driver...");
-                                    }
-                                    using (RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey, true))
-                                    {
-                                        commonKey.SetValue("VirtualPrinter", true);
-                                    }
-                                    MainInstallHelper.InstallPrinter(rootDir);
+                                    commonKey.SetValue("VirtualPrinter", true);
                                 }
+                                MainInstallHelper.InstallPrinter(rootDir);
+                            }
 
-                                // install multimedia
-                                if ((Main.CommandLineArgs.InstallFlags & InstallFlags.InstallMM) != 0)
+                            // install multimedia
+                            if ((Main.CommandLineArgs.InstallFlags & InstallFlags.InstallMM) != 0)
+                            {
+                                if (Main.CommandLineArgs.Verbose)
                                 {
-                                    if (Main.CommandLineArgs.Verbose)
-                                    {
-                                        Console.WriteLine("Installing Multimedia Components...");
-                                    }
-                                    using (RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey, true))
-                                    {
-                                        commonKey.SetValue("Multimedia", true);
-                                    }
-                                    MainInstallHelper.RegisterMM(rootDir);
+                                    Console.WriteLine("Installing Multimedia Components...");
                                 }
-                                
-                                if (!shortcutTask.IsCompleted)
+                                using (RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.InstallerRegistryKey, true))
                                 {
-                                    if (Main.CommandLineArgs.Verbose)
-                                    {
-                                        Console.WriteLine("Adding Shortcuts...");
-                                    }
-                                    shortcutTask.Wait();
+                                    commonKey.SetValue("Multimedia", true);
                                 }
-
+                                MainInstallHelper.RegisterMM(rootDir);
+                            }
+                            
+                            if (!shortcutTask.IsCompleted)
+                            {
                                 if (Main.CommandLineArgs.Verbose)
                                 {
                                     Console.WriteLine("Adding Shortcuts...");
                                 }
-                                ShortcutsHelper.AddInstallerShortcut(rootDir);
-                                ShortcutsHelper.AddMainShortcut(rootDir, "LEADTOOLS " + StringHelper.CurrentVersion);
+                                shortcutTask.Wait();
                             }
+
+                            if (Main.CommandLineArgs.Verbose)
+                            {
+                                Console.WriteLine("Adding Shortcuts...");
+                            }
+                            ShortcutsHelper.AddInstallerShortcut(rootDir);
+                            ShortcutsHelper.AddMainShortcut(rootDir, "LEADTOOLS " + StringHelper.CurrentVersion);
                         }
-                    }
-                    catch (Exception)
-                    {
-                        // The silent run reports the error and does not count as done.
-                        throw;
                     }
                     return;
                 }
@@ -961,7 +952,7 @@ namespace MeltaVex
                     }));
 
                     string fileName = Path.Combine(StringHelper.SaveLocation, Abbreviation);
-                    InstallSize = (int)new System.IO.FileInfo(fileName).Length;
+                    InstallSize = (int)new FileInfo(fileName).Length;
 
                     //Ionic.Zip will fail silently if the .zip is truncated (the result would be an empty .zip)
                     if (fileName.ToLower().EndsWith(".zip"))
@@ -983,7 +974,7 @@ namespace MeltaVex
                         // Attempt to read the gzip header and if not succssful assume it's corrupt
                         try
                         {
-                            var readBuffer = System.IO.File.ReadAllBytes(fileName);
+                            var readBuffer = File.ReadAllBytes(fileName);
                             var isValid = readBuffer != null && readBuffer.Length >= 2 && BitConverter.ToUInt16(readBuffer, 0) == 0x8b1f;
                             if (!isValid)
                             {
@@ -1127,7 +1118,6 @@ namespace MeltaVex
                             File.Copy(fileName, newFileName);
 
                             string os = IsApple ? Properties.Resources.AppleWarningText : Properties.Resources.LinuxWarningText;
-                            string title = Properties.Resources.InfoText;
                             Main.ShowMessage(os + ": " + newFileName, Properties.Resources.InfoText, "OK", null);
                         }
                         else
@@ -1272,7 +1262,7 @@ namespace MeltaVex
                                 string shortcutDir = Path.Combine(RootDir, "Shortcuts");
                                 if (Directory.Exists(shortcutDir))
                                 {
-                                    System.Diagnostics.Process.Start("explorer.exe", shortcutDir);
+                                    Process.Start("explorer.exe", shortcutDir);
                                 }
                             }
                             catch
@@ -1478,11 +1468,11 @@ namespace MeltaVex
                 }
                 else
                 {
-                    using (RegistryKey uninstallKey2 = Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true))
+                    using (RegistryKey commonKey = Registry.LocalMachine.OpenSubKey(StringHelper.LEADTOOLSRegistryKeyCurrentVersion, true))
                     {
-                        if (uninstallKey2 != null)
+                        if (commonKey != null)
                         {
-                            uninstallKey2.DeleteSubKeyTree(RegistryDisplayName);
+                            commonKey.DeleteSubKeyTree(RegistryDisplayName);
                         }
                     }
                 }
