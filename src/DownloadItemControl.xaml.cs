@@ -470,7 +470,7 @@ namespace MeltaVex
                 if (this.UpdateAvailable && !Main.UpdatesAvailable)
                 {
                     Main.UpdatesAvailable = true;
-                    Main.ShowTheBox(Properties.Resources.UpdatesAvailableText, 5000);
+                    Main.ShowNotification(Properties.Resources.UpdatesAvailableText, 5000);
                 }
                 buildInfoKey.Close();
             }
@@ -645,7 +645,7 @@ namespace MeltaVex
                 if (DownloadItemState == DownloadItemState.Downloading)
                 {
                     DownloadItemState = DownloadItemState.Downloaded;
-                    Main.ShowTheBox(ItemName + " " + Properties.Resources.DownloadedTab, 3000);
+                    Main.ShowNotification(ItemName + " " + Properties.Resources.DownloadedTab, 3000);
 
                     if (Main.ServiceHelper != null)
                     {
@@ -1229,7 +1229,7 @@ namespace MeltaVex
                     {
                         if (DownloadItemState == DownloadItemState.UpdateInstalling || DownloadItemState == DownloadItemState.UpdateInstallingExe)
                         {
-                            Main.ShowTheBox(ItemName + " " + Properties.Resources.UpdatedText, 3000);
+                            Main.ShowNotification(ItemName + " " + Properties.Resources.UpdatedText, 3000);
                             if (Main.ServiceHelper != null)
                             {
                                 Main.ServiceHelper.SendUpdate(Url, EventType.FinishUpdate);
@@ -1238,7 +1238,7 @@ namespace MeltaVex
                         }
                         else if (DownloadItemState == DownloadItemState.RepairInstalling)
                         {
-                            Main.ShowTheBox(ItemName + " " + Properties.Resources.RepairedText, 3000);
+                            Main.ShowNotification(ItemName + " " + Properties.Resources.RepairedText, 3000);
                             if (Main.ServiceHelper != null)
                             {
                                 Main.ServiceHelper.SendUpdate(Url, EventType.FinishInstall);
@@ -1246,7 +1246,7 @@ namespace MeltaVex
                         }
                         else
                         {
-                            Main.ShowTheBox(ItemName + " " + Properties.Resources.InstalledText, 3000);
+                            Main.ShowNotification(ItemName + " " + Properties.Resources.InstalledText, 3000);
                             if (Main.ServiceHelper != null)
                             {
                                 Main.ServiceHelper.SendUpdate(Url, EventType.FinishInstall);

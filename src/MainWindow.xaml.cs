@@ -27,7 +27,6 @@ using System.Windows.Threading;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using ProgressBar = MeltaVex.Helpers.ProgressBar;
-using Message = System.Windows.Forms.Message;
 
 namespace MeltaVex
 {
@@ -246,7 +245,7 @@ namespace MeltaVex
                 // The total file count is taken before deletion so the progress fraction runs from
                 // 0 to 1. For example, 200 files gives a report of 0.5 after the 100th file.
                 int size = di.GetFiles("*.*", SearchOption.AllDirectories).Count();
-                int progess = 0;
+                int processed = 0;
 
                 void UpdateProgress(int value)
                 {
@@ -269,7 +268,7 @@ namespace MeltaVex
                         {
                             try
                             {
-                                UpdateProgress(++progess);
+                                UpdateProgress(++processed);
                                 // Files are reset to Normal first, so read-only files can be
                                 // deleted.
                                 file.Attributes = FileAttributes.Normal;
@@ -364,8 +363,7 @@ namespace MeltaVex
         //Shows the window when another instance signals it.
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
-            Message m = Message.Create(hwnd, msg, wParam, lParam);
-            if (m.Msg == SingleInstance.WM_SHOWFIRSTINSTANCE)
+            if (msg == SingleInstance.WM_SHOWFIRSTINSTANCE)
             {
                 TrayIcon.Visible = false;
                 Show();
@@ -508,7 +506,7 @@ namespace MeltaVex
             BrushConverter converter = new BrushConverter();
             for (int i = 0; i < News.Count; i++)
             {
-                global::MeltaVex.NewsItem item = News[i];
+                NewsItem item = News[i];
 
                 // Each title is wrapped in a hyperlink that opens through
                 // Hyperlink_RequestNavigate. A malformed item URL makes the Uri constructor throw.
@@ -961,7 +959,7 @@ namespace MeltaVex
             };
             SettingsWindow.ShowDialog();
         }
-        public void ShowTheBox(string text, int duration = 3000)
+        public void ShowNotification(string text, int duration = 3000)
         {
             // Each call tags the popup with a new id, so a timer from an earlier message cannot
             // close a newer popup.
