@@ -19,7 +19,7 @@ namespace MeltaVex
         /// </summary>
         private void ViewMoreOnlineButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://www.vendor.example/blog/");
+            Process.Start("https://www.vendor.example/blog/");
         }
     }
 }

@@ -145,7 +145,7 @@ namespace MeltaVex.Helpers
             using (Stream gzipStream = new GZipInputStream(inStream))
             using (TarArchive tarArchive = TarArchive.CreateInputTarArchive(gzipStream))
             {
-                ProgressMessageHandler progressMessageHandler = (TarArchive archive, TarEntry entry, string mesasage) =>
+                ProgressMessageHandler progressMessageHandler = (TarArchive archive, TarEntry entry, string message) =>
                 {
                     totalSize += entry.Size;
                 };
@@ -170,7 +170,7 @@ namespace MeltaVex.Helpers
             {
                 item.InstallSize = (int)totalSize;
 
-                ProgressMessageHandler progressMessageHandler = (TarArchive archive, TarEntry entry, string mesasage) =>
+                ProgressMessageHandler progressMessageHandler = (TarArchive archive, TarEntry entry, string message) =>
                 {
                     extractedFiles.AppendLine(entry.Name);
                     item.Progress += entry.Size;

@@ -45,7 +45,7 @@ namespace MeltaVex.Helpers
 
                 //Get the output
                 var outputPath = Path.Combine(currentDirectory, String.Format("{0:yyyy-MM-dd_HH-mm-ss-ff}.txt", DateTime.UtcNow));
-                File.WriteAllText(outputPath, (sb).ToString());
+                File.WriteAllText(outputPath, sb.ToString());
 
                 //Report the exception
                 if (main != null)
